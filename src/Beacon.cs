@@ -27,7 +27,7 @@ namespace XL5Dash
         private Socket mSocketReceive;
         private Socket mSocketTransmit;
 
-        private EndPoint mDirectConnectEP = new IPEndPoint(IPAddress.Parse("192.168.0.2"), ZBEACON_PORT);
+        private EndPoint mDirectConnectEP = new IPEndPoint(IPAddress.Parse(Properties.Settings.Default.DirectConnectAddress), ZBEACON_PORT);
         private DateTime mBroadcastBeaconSentTime;
         private readonly string mGuid = Guid.NewGuid().ToString();
 

@@ -421,10 +421,8 @@ namespace XL5Dash
                 // Flag 0x02 announces an eight-byte length, used for payloads longer than 255
                 // bytes.
                 stream.WriteByte(0x02);
-                stream.WriteByte((byte)(length >> 24));
-                stream.WriteByte((byte)(length >> 16));
-                stream.WriteByte((byte)(length >> 8));
-                stream.WriteByte((byte)(length));
+                // The length is big-endian, as ReadZmqFrame reads it: four zero bytes, then the int.
+                for (var ii = 0; ii < 4; ++ii) stream.WriteByte(0x00);
                 stream.WriteByte((byte)(length >> 24));
                 stream.WriteByte((byte)(length >> 16));
                 stream.WriteByte((byte)(length >> 8));

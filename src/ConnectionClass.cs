@@ -364,7 +364,7 @@ namespace XL5Dash {
         public void FirstTimeSetup() {
             String cwd = Directory.GetCurrentDirectory();
 
-            if (FileExists("/factory/INTERNAL_USE")) {
+            if (!FileExists("/factory/INTERNAL_USE")) {
                 sshCommand = sshClient.RunCommand("cp -R /brimerel/INTERNAL_USE /factory");
             }
 

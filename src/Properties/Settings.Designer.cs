@@ -39,6 +39,15 @@ namespace XL5Dash.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("192.168.0.2")]
+        public string DirectConnectAddress {
+            get {
+                return ((string)(this["DirectConnectAddress"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.WebServiceUrl)]
         [global::System.Configuration.DefaultSettingValueAttribute("https://esbq.activation-service.example/ts.esb.pai.media.activation_Proxy/ts_esb_pai_m" +
             "edia_activation_MainProcess_Port_ReceivePostData.asmx")]
