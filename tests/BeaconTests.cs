@@ -1,8 +1,10 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using ProtoBuf;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -24,6 +26,30 @@ namespace XL5Dash.Tests
             beacon.UpdateDevices();
             beacon.Close();
             return beacon;
+        }
+
+        // Reads beacons for up to four seconds, until the devices with these keys are heard
+        private static Beacon Listen(params string[] keys)
+        {
+            Beacon beacon = new Beacon();
+            Assert.True(beacon.Open());
+            for (int i = 0; i < 40 && !Array.TrueForAll(keys, beacon.Devices.ContainsKey); i++)
+            {
+                beacon.UpdateDevices();
+                Thread.Sleep(100);
+            }
+            beacon.Close();
+            return beacon;
+        }
+
+        [ProtoContract]
+        private class ProtobufBeacon
+        {
+            [ProtoMember(1)]
+            public int RequestNumber { get; set; }
+
+            [ProtoMember(10)]
+            public string ProductName { get; set; }
         }
 
         private static byte[] TextBeacon(string productName, string serialNumber)
@@ -49,6 +75,47 @@ namespace XL5Dash.Tests
             Beacon beacon = Receive(TextBeacon("Toaster", "TB-200"));
 
             Assert.False(beacon.Devices.ContainsKey("127.0.0.1 Toaster"));
+        }
+    
+        [Fact]
+        public void StandInsAreDiscoveredInEachFormat()
+        {
+            Beacon beacon = Listen("127.0.0.3 XL5", "127.0.0.4 recovery", "127.0.0.5 XL5");
+
+            Assert.Equal("XL5-1001", beacon.Devices["127.0.0.3 XL5"].SerialNumber);
+            Assert.True(beacon.Devices["127.0.0.4 recovery"].InRecovery);
+            Assert.Equal("XL5-1001", beacon.Devices["127.0.0.5 XL5"].SerialNumber);
+            // The stand-in at 127.0.0.2 only answers our own beacon
+            Assert.False(beacon.Devices.ContainsKey("127.0.0.2 XL5"));
+        }
+
+        [Fact]
+        public void BroadcastBeaconIsAnswered()
+        {
+            // Our beacon goes to the stand-in, not to the direct-connect default
+            Properties.Settings.Default["DirectConnectAddress"] = "127.0.0.2";
+            Beacon.BroadcastBeacon = true;
+            try
+            {
+                Assert.True(Beacon.BroadcastBeacon);
+                Assert.True(Listen("127.0.0.2 XL5").Devices.ContainsKey("127.0.0.2 XL5"));
+            }
+            finally
+            {
+                Beacon.BroadcastBeacon = false;
+            }
+            Assert.False(Beacon.BroadcastBeacon);
+        }
+
+        [Fact]
+        public void ShortPacketAndRequestNumberZeroAreIgnored()
+        {
+            MemoryStream stream = new MemoryStream();
+            Serializer.Serialize(stream, new ProtobufBeacon { RequestNumber = 0, ProductName = "XL5" });
+            Assert.False(Receive(stream.ToArray()).Devices.ContainsKey("127.0.0.1 XL5"));
+
+            // Field 1 = 1: a beacon whose product name would default to XL5
+            Assert.False(Receive(new byte[] { 0x08, 0x01 }).Devices.ContainsKey("127.0.0.1 XL5"));
         }
     }
 }
