@@ -63,6 +63,8 @@ mmcblk0p1 1 2048 526335 524288 256M /boot BOOT
 mmcblk0p2 2 526336 2623487 2097152 1G / ROOTFS
 mmcblk0p3 3 2623488 3672063 1048576 512M /factory FACTORY
 TABLE
+echo "root:x:0:0:root:/:/bin/sh" > "$root/etc/passwd"
+echo "root:x:0:" > "$root/etc/group"
 printf 'auto eth0\niface eth0 inet dhcp\n' > "$root/etc/network/interfaces.default"
 printf 'auto eth0\niface eth0 inet static\n' > "$root/etc/network/interfaces.static"
 cp "$root/etc/network/interfaces.default" "$root/etc/network/interfaces"

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -55,6 +56,142 @@ namespace XL5Dash.Tests
             {
                 Assert.True(File.Exists(DeviceFile("/factory/" + file)), file);
             }
+        }
+
+        [Fact]
+        public void QueriesReadTheDevice()
+        {
+            Assert.True(mConnection.FileExists("/brimerel/package_manifest"));
+            Assert.Equal(new FileInfo(DeviceFile("/brimerel/package_manifest")).Length, mConnection.FileSize("/brimerel/package_manifest"));
+            Assert.Equal("1G", mConnection.GetPartitionSize(2, "/dev/mmcblk0").Trim());
+            Assert.Equal("/factory", mConnection.GetMountPoint("mmcblk0p3"));
+            Assert.Equal("ROOTFS", mConnection.GetBlockName("mmcblk0p2"));
+            Assert.NotEqual("0.0.0-Unknown", mConnection.GetOsVersion());
+            Assert.Equal(File.ReadAllText(DeviceFile("/brimerel/package_manifest")), mConnection.ReadRemoteManifest());
+            Assert.Equal("XL5\n", mConnection.RunCommand("echo XL5"));
+        }
+
+        [Fact]
+        public void MissingFilesAndFailingCommandsAreReported()
+        {
+            Assert.False(mConnection.FileExists("/brimerel/missing"));
+            Assert.Equal("ERROR", mConnection.ReadRemoteManifest("/brimerel/missing"));
+
+            string error;
+            Assert.Equal("", mConnection.RunCommand("cat /brimerel/missing", false, out error));
+            Assert.Contains("/brimerel/missing", error);
+        }
+
+        // Makes a .tar.gz of one file on this machine
+        private static string MakeArchive(string name, string text)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), text);
+            Process.Start(new ProcessStartInfo("tar", "-czf package.tar.gz " + name) { WorkingDirectory = folder, UseShellExecute = false }).WaitForExit();
+            return Path.Combine(folder, "package.tar.gz");
+        }
+
+        [Fact]
+        public void UploadedArchiveIsExtracted()
+        {
+            int installed = File.Exists(DeviceFile("/brimerel/installedtar")) ? File.ReadAllLines(DeviceFile("/brimerel/installedtar")).Length : 0;
+            mConnection.UploadFile(MakeArchive("update.txt", "new firmware"), "/tmp/package.tar.gz");
+
+            Assert.True(mConnection.UntarFile("/tmp/package.tar.gz", "/brimerel", "", "update.txt"));
+            Assert.Equal("new firmware", File.ReadAllText(DeviceFile("/brimerel/update.txt")));
+            Assert.Equal(installed + 1, File.ReadAllLines(DeviceFile("/brimerel/installedtar")).Length);
+        }
+
+        [Fact]
+        public void DamagedArchiveIsNotExtracted()
+        {
+            string archive = MakeArchive("damaged.txt", "damaged");
+            File.WriteAllBytes(archive, new byte[] { 0x1f, 0x8b, 0x08, 0x00, 0x01, 0x02 });
+            mConnection.UploadFile(archive, "/tmp/damaged.tar.gz");
+
+            Assert.False(mConnection.UntarFile("/tmp/damaged.tar.gz", "/brimerel", "", "damaged.txt"));
+            Assert.Contains("/tmp/damaged.tar.gz damaged.txt", File.ReadAllText(DeviceFile("/brimerel/failedtar")));
+        }
+
+        [Fact]
+        public void FileCallsLeaveTheFilesAsNamed()
+        {
+            mConnection.MakeDirectory("/brimerel/work/sub");
+            mConnection.TouchFile("/brimerel/work/touched");
+            mConnection.CopyFile("/brimerel/package_manifest", "/brimerel/work/copied");
+            mConnection.CopyFile("/brimerel/package_manifest", "/brimerel/work/sub/deleted");
+            mConnection.DeleteFile("/brimerel/work/sub/deleted");
+            Assert.True(File.Exists(DeviceFile("/brimerel/work/touched")));
+            Assert.Equal(File.ReadAllText(DeviceFile("/brimerel/package_manifest")), File.ReadAllText(DeviceFile("/brimerel/work/copied")));
+            Assert.False(File.Exists(DeviceFile("/brimerel/work/sub/deleted")));
+            mConnection.RemoveDirectory("/brimerel/work");
+            Assert.False(Directory.Exists(DeviceFile("/brimerel/work")));
+
+            mConnection.FixCamarodLink();
+            Assert.Equal("camarod\n", mConnection.RunCommand("/brimerel/usr/bin/camarod"));
+
+            // What INTERNAL_USE has stays; what it lacks is copied
+            mConnection.Process_INTERNAL_USE_TMP();
+            Assert.Equal("device\n", File.ReadAllText(DeviceFile("/brimerel/INTERNAL_USE/calibration")));
+            Assert.Equal("new\n", File.ReadAllText(DeviceFile("/brimerel/INTERNAL_USE/sub/settings")));
+
+            mConnection.WriteLine("it's \"quoted\"");
+            Assert.Contains("it's \"quoted\"\n", File.ReadAllText(DeviceFile("/brimerel/log/UpdaterLog.txt")));
+        }
+
+        [Fact]
+        public void LcdCalibrationFileIsDeletedOnce()
+        {
+            mConnection.TouchFile("/config/pointercal");
+
+            Assert.Equal("ok", mConnection.DeleteLcdCalibrationFile());
+            Assert.StartsWith("Pointer calibration file does not exist", mConnection.DeleteLcdCalibrationFile());
+        }
+
+        [Fact]
+        public void IpAddressScriptsReportTheirErrors()
+        {
+            Assert.Equal("ok", mConnection.SetIpAddress());
+            Assert.Contains("static", File.ReadAllText(DeviceFile("/etc/network/interfaces")));
+            Assert.Equal("ok", mConnection.RestoreIpAddress());
+            Assert.Contains("dhcp", File.ReadAllText(DeviceFile("/etc/network/interfaces")));
+
+            mConnection.CopyFile("/etc/network/interfaces.static", "/tmp/interfaces.static");
+            mConnection.DeleteFile("/etc/network/interfaces.static");
+            try
+            {
+                Assert.Contains("interfaces.static", mConnection.SetIpAddress());
+            }
+            finally
+            {
+                mConnection.CopyFile("/tmp/interfaces.static", "/etc/network/interfaces.static");
+            }
+        }
+
+        [Fact]
+        public void UbootIsWrittenAndVerified()
+        {
+            mConnection.UploadFile(MakeArchive("u-boot", "u-boot image"), "/tmp/u-boot.img");
+            int size = mConnection.FileSize("/tmp/u-boot.img");
+
+            Assert.True(mConnection.updateUbootTo1GB("/tmp/u-boot.img", size));
+            byte[] nor = File.ReadAllBytes(DeviceFile("/dev/mtd0"));
+            Assert.Equal(File.ReadAllBytes(DeviceFile("/tmp/u-boot.img")), new ArraySegment<byte>(nor, 0x400, size));
+            Assert.False(File.Exists(DeviceFile("/tmp/u-boot.img.verify")));
+
+            // Less than the whole image read back does not match it
+            Assert.False(mConnection.updateUbootTo1GB("/tmp/u-boot.img", size - 1));
+        }
+
+        [Fact]
+        public void RebootReachesTheDevice()
+        {
+            int reboots = File.Exists(DeviceFile("/var/log/reboot")) ? File.ReadAllLines(DeviceFile("/var/log/reboot")).Length : 0;
+
+            mConnection.RebootDevice();
+
+            Assert.Equal(reboots + 1, File.ReadAllLines(DeviceFile("/var/log/reboot")).Length);
         }
     }
 }
