@@ -108,6 +108,7 @@ namespace XL5Dash
                 mSocketReceive.Bind(new IPEndPoint(IPAddress.Any, ZBEACON_PORT));
 
                 mSocketTransmit = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                mSocketTransmit.EnableBroadcast = true;
             }
             catch
             {

@@ -108,6 +108,33 @@ namespace XL5Dash.Tests
         }
 
         [Fact]
+        public void BroadcastBeaconReachesEachInterface()
+        {
+            // tests/run.sh gives the namespace a veth pair on 10.9.0.0/24
+            Properties.Settings.Default["DirectConnectAddress"] = "127.0.0.2";
+            using (UdpClient listener = new UdpClient())
+            {
+                listener.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                listener.Client.Bind(new IPEndPoint(IPAddress.Parse("10.9.0.255"), 9991));
+                listener.Client.ReceiveTimeout = 2000;
+                Beacon.BroadcastBeacon = true;
+                try
+                {
+                    Listen("127.0.0.2 XL5");
+                }
+                finally
+                {
+                    Beacon.BroadcastBeacon = false;
+                }
+
+                IPEndPoint sender = null;
+                string beacon = Encoding.UTF8.GetString(listener.Receive(ref sender));
+                Assert.Contains("RESPOND_XL5:1\n", beacon);
+                Assert.Contains("ECHO:1\n", beacon);
+            }
+        }
+
+        [Fact]
         public void ShortPacketAndRequestNumberZeroAreIgnored()
         {
             MemoryStream stream = new MemoryStream();
