@@ -22,16 +22,16 @@ shift $(( $# < 2 ? $# : 2 ))
 device_dll=$stubs/Device/bin/Debug/net10.0/Device.dll
 [ -f "$device_dll" ] || { echo "build the stand-in first: dotnet build stubs/Device" >&2; exit 1; }
 
-# The device root: busybox for the shell tools, scp with its libraries, and the device's own files
+# The device root: busybox for the shell tools, scp and GNU tar (for --exclude) with their libraries, and the device's own files
 rm -rf "$dir" && mkdir -p "$dir"
 root=$dir/root
 mkdir -p "$root"/{bin,dev,etc/network,proc,tmp,config,factory,var/log,usr/bin} \
     "$root"/brimerel/{INTERNAL_USE,INTERNAL_USE_TMP/sub,usr/bin}
 cp /bin/busybox "$root/bin/"
-for tool in sh cat echo mkdir rm cp ln touch stat dd tar gzip grep sed awk tr tail head strings cmp yes sync uname date; do
+for tool in sh cat echo mkdir rm cp ln touch stat dd gzip grep sed awk tr tail head strings cmp yes sync uname date; do
     ln -s busybox "$root/bin/$tool"
 done
-for file in /usr/bin/scp $(ldd /usr/bin/scp | grep -o '/[^ ]*'); do
+for file in /usr/bin/scp /usr/bin/tar $(ldd /usr/bin/scp /usr/bin/tar | grep -o '/[^ :]*'); do
     mkdir -p "$root$(dirname "$file")" && cp "$file" "$root$file"
 done
 mknod -m 666 "$root/dev/null" c 1 3

@@ -82,13 +82,14 @@ namespace XL5Dash.Tests
             Assert.Contains("/brimerel/missing", error);
         }
 
-        // Makes a .tar.gz of one file on this machine
+        // Makes a .tar.gz of one file and notes.txt on this machine
         private static string MakeArchive(string name, string text)
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, name), text);
-            Process.Start(new ProcessStartInfo("tar", "-czf package.tar.gz " + name) { WorkingDirectory = folder, UseShellExecute = false }).WaitForExit();
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "notes");
+            Process.Start(new ProcessStartInfo("tar", "-czf package.tar.gz notes.txt " + name) { WorkingDirectory = folder, UseShellExecute = false }).WaitForExit();
             return Path.Combine(folder, "package.tar.gz");
         }
 
@@ -98,8 +99,9 @@ namespace XL5Dash.Tests
             int installed = File.Exists(DeviceFile("/brimerel/installedtar")) ? File.ReadAllLines(DeviceFile("/brimerel/installedtar")).Length : 0;
             mConnection.UploadFile(MakeArchive("update.txt", "new firmware"), "/tmp/package.tar.gz");
 
-            Assert.True(mConnection.UntarFile("/tmp/package.tar.gz", "/brimerel", "", "update.txt"));
+            Assert.True(mConnection.UntarFile("/tmp/package.tar.gz", "/brimerel", "--exclude=notes.txt", ""));
             Assert.Equal("new firmware", File.ReadAllText(DeviceFile("/brimerel/update.txt")));
+            Assert.False(File.Exists(DeviceFile("/brimerel/notes.txt")));
             Assert.Equal(installed + 1, File.ReadAllLines(DeviceFile("/brimerel/installedtar")).Length);
         }
 
