@@ -92,25 +92,8 @@ namespace XL5Dash.Tests
         [Fact]
         public void BroadcastBeaconIsAnswered()
         {
-            // Our beacon goes to the stand-in, not to the direct-connect default
-            Properties.Settings.Default["DirectConnectAddress"] = "127.0.0.2";
-            Beacon.BroadcastBeacon = true;
-            try
-            {
-                Assert.True(Beacon.BroadcastBeacon);
-                Assert.True(Listen("127.0.0.2 XL5").Devices.ContainsKey("127.0.0.2 XL5"));
-            }
-            finally
-            {
-                Beacon.BroadcastBeacon = false;
-            }
-            Assert.False(Beacon.BroadcastBeacon);
-        }
-
-        [Fact]
-        public void BroadcastBeaconReachesEachInterface()
-        {
-            // tests/run.sh gives the namespace a veth pair on 10.9.0.0/24
+            // Our beacon goes to the stand-in, not to the direct-connect default, and to the broadcast address
+            // of the veth pair that tests/run.sh gives the namespace (10.9.0.0/24)
             Properties.Settings.Default["DirectConnectAddress"] = "127.0.0.2";
             using (UdpClient listener = new UdpClient())
             {
@@ -120,12 +103,14 @@ namespace XL5Dash.Tests
                 Beacon.BroadcastBeacon = true;
                 try
                 {
-                    Listen("127.0.0.2 XL5");
+                    Assert.True(Beacon.BroadcastBeacon);
+                    Assert.True(Listen("127.0.0.2 XL5").Devices.ContainsKey("127.0.0.2 XL5"));
                 }
                 finally
                 {
                     Beacon.BroadcastBeacon = false;
                 }
+                Assert.False(Beacon.BroadcastBeacon);
 
                 IPEndPoint sender = null;
                 string beacon = Encoding.UTF8.GetString(listener.Receive(ref sender));
