@@ -156,7 +156,18 @@ namespace XL5Dash
                 new MemoryStream(frameBuffers[1]).Position = 0;
                 var s = Serializer.GetProto<Xl5ActivationMessage>();
 
-                response = Serializer.Deserialize<Xl5ActivationMessage>(new MemoryStream(frameBuffers[1]));
+                // The reply is an outer Response, as in GetXl5Dashboard; a device error comes back as
+                // a dashboard with code "FALSE" and the device's message.
+                var actResponse = Serializer.Deserialize<Response>(new MemoryStream(frameBuffers[1]));
+                if (actResponse.ErrorCode == 1)
+                {
+                    response.DashData = new XL5Dashboard();
+                    response.DashData.SuccessOrFailureCode = "FALSE";
+                    response.DashData.SuccessOrFailureMessage = actResponse.ErrorString;
+                    return response;
+                }
+
+                response = Serializer.Deserialize<Xl5ActivationMessage>(new MemoryStream(actResponse.ProtoBuffer));
                 return response;
             }
             catch

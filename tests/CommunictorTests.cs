@@ -91,6 +91,13 @@ namespace XL5Dash.Tests
 
             Assert.Equal("FALSE", dashboard.SuccessOrFailureCode);
             Assert.Equal("Detector fault", dashboard.SuccessOrFailureMessage);
+
+            Communictor communictor = new Communictor();
+            communictor.Open(IPAddress.Parse("127.0.0.5"));
+            XL5Dashboard status = communictor.Send(new Request(RequestIds.GetStatus)).DashData;
+            communictor.Close();
+            Assert.Equal("FALSE", status.SuccessOrFailureCode);
+            Assert.Equal("Detector fault", status.SuccessOrFailureMessage);
         }
 
         [Fact]

@@ -84,13 +84,13 @@ namespace Device
             var request = Serializer.Deserialize<Request>(new MemoryStream(requestBytes));
             lock (mLock)
             {
-                if (request.RequestId != RequestIds.SyncResponse)
-                {
-                    return Serialize(State());
-                }
                 if (mError != null)
                 {
                     return Serialize(new Response { ErrorCode = 1, ErrorString = mError });
+                }
+                if (request.RequestId != RequestIds.SyncResponse)
+                {
+                    return Serialize(new Response { ProtoBuffer = Serialize(State()) });
                 }
 
                 var message = Serializer.Deserialize<Xl5ActivationMessage>(new MemoryStream(request.ProtoBuffer ?? new byte[0]));
