@@ -281,8 +281,9 @@ namespace XL5Dash
                 this.mSendRequestStream.Position = 0;
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
-                // Nothing is read back. The method returns once the frame has been flushed.
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                // The device's reply is read, so the next request on this connection gets its own.
+                ReadZmqFrame();
             }
             catch
             {
@@ -324,6 +325,7 @@ namespace XL5Dash
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                ReadZmqFrame();
             }
             catch
             {
@@ -364,6 +366,7 @@ namespace XL5Dash
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                ReadZmqFrame();
             }
             catch
             {
@@ -403,6 +406,7 @@ namespace XL5Dash
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                ReadZmqFrame();
             }
             catch
             {
@@ -584,6 +588,7 @@ namespace XL5Dash
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                ReadZmqFrame();
             }
             catch
             {
@@ -624,6 +629,7 @@ namespace XL5Dash
                 this.mSendRequestStream.SetLength(0);
                 Serializer.Serialize(this.mSendRequestStream, request);
                 SendZmqFrame(mSendRequestStream.GetBuffer(), 0, (int)mSendRequestStream.Length);
+                ReadZmqFrame();
             }
             catch
             {

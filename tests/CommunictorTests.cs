@@ -66,7 +66,13 @@ namespace XL5Dash.Tests
         [Fact]
         public void CommandsShowInTheNextDashboard()
         {
-            Assert.Equal("SN-42", Command(c => c.SetSerialNumber("SN-42")).SerialNum);
+            // Each command reads its own reply, so a dashboard read on the same connection gets its own
+            Assert.Equal("SN-42", Command(c =>
+            {
+                c.SetSerialNumber("SN-41");
+                c.SetSerialNumber("SN-42");
+                Assert.Equal("SN-42", c.GetXl5Dashboard().SerialNum);
+            }).SerialNum);
             Assert.Equal("Manual sync done", Command(c => c.DoManualSync()).SuccessOrFailureMessage);
             Assert.Equal("Diagnostic sync done", Command(c => c.DoDiagnosticSync()).SuccessOrFailureMessage);
             Assert.Equal("Ready for customer shipping", Command(c => c.SetDeviceReadyForCostumerShip()).SuccessOrFailureMessage);
