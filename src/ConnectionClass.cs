@@ -37,7 +37,10 @@ namespace XL5Dash {
 
         public int getRemoteManifestPackageBuild {
             get { 
-                return int.Parse(mCurrentBuild); 
+                // 0 when no build was read: connected without info, or no PackageBuild line
+                int build;
+                int.TryParse(mCurrentBuild, out build);
+                return build;
             } 
         }
 

@@ -33,6 +33,12 @@ namespace XL5Dash.Tests
             Assert.Equal(ConnectionClass.DeviceType.Xl5, mConnection.GetDeviceType());
             Assert.Equal("emmc", mConnection.GetBootMode());
             Assert.Contains("release = 5.2.0-rc1", File.ReadAllText(DeviceFile("/brimerel/log/UpdaterLog.txt")));
+
+            // Without the info no build is known
+            ConnectionClass withoutInfo = new ConnectionClass();
+            Assert.True(withoutInfo.MakeConnection("127.0.0.2", false), withoutInfo.LastError);
+            Assert.Equal(0, withoutInfo.getRemoteManifestPackageBuild);
+            withoutInfo.Close();
         }
 
         [Fact]
