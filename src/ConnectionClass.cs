@@ -219,8 +219,11 @@ namespace XL5Dash {
 
         public void UploadFile(string source, string destination) {
             scpClient.Connect();
-            scpClient.Upload(new FileInfo(source), destination);
-            scpClient.Disconnect();
+            try {
+                scpClient.Upload(new FileInfo(source), destination);
+            } finally {
+                scpClient.Disconnect();
+            }
             sshClient.RunCommand("sync");
         }
 
