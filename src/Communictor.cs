@@ -152,10 +152,6 @@ namespace XL5Dash
 
                 var response = new Xl5ActivationMessage();
 
-
-                new MemoryStream(frameBuffers[1]).Position = 0;
-                var s = Serializer.GetProto<Xl5ActivationMessage>();
-
                 // The reply is an outer Response, as in GetXl5Dashboard; a device error comes back as
                 // a dashboard with code "FALSE" and the device's message.
                 var actResponse = Serializer.Deserialize<Response>(new MemoryStream(frameBuffers[1]));
@@ -221,7 +217,6 @@ namespace XL5Dash
                 {
                     throw new Exception("Unexpected ZMQ frame count: " + frameBuffers.Count);
                 }
-                new MemoryStream(frameBuffers[1]).Position = 0;
 
                 // The reply is an outer Response. Only ErrorCode 1 is reported as a failure; any
                 // other code goes on to unpack ProtoBuffer.

@@ -368,8 +368,6 @@ namespace XL5Dash {
          * Note, it doesn't remove the source files.
          ***/ 
         public void FirstTimeSetup() {
-            String cwd = Directory.GetCurrentDirectory();
-
             if (!FileExists("/factory/INTERNAL_USE")) {
                 sshCommand = sshClient.RunCommand("cp -R /brimerel/INTERNAL_USE /factory");
             }
