@@ -417,8 +417,8 @@ namespace XL5Dash
             // The two bytes below form an empty frame with flag 0x01 set, which ReadZmqFrame also
             // treats as "more frames follow". The payload then goes out as a second frame of the
             // same message.
-            stream.WriteByte(0x01); // final frame
-            stream.WriteByte(0x00); // data frame
+            stream.WriteByte(0x01); // more frames follow
+            stream.WriteByte(0x00); // length 0
 
             if (length <= 255)
             {
