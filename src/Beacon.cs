@@ -81,7 +81,7 @@ namespace XL5Dash
         public string BroadcastAppName = "SyncManager";
         public string BroadcastAppType = "SyncManager";
         public string BroadcastSerialNumber = "";
-        public string BraodcastUsername = Environment.UserName;
+        public string BroadcastUsername = Environment.UserName;
 
         private static string BROADCAST_BEACON_FILE_NAME = Path.Combine(Application.CommonAppDataPath, "BroadcastBeacon.ini");
 
@@ -285,7 +285,7 @@ namespace XL5Dash
                 "PRODUCT_NAME:" + BroadcastAppName + "\n" +
                 "PRODUCT_TYPE:" + BroadcastAppType + "\n" +
                 "SERIAL_NUMBER:" + BroadcastSerialNumber + "\n" +
-                "USER:" + BraodcastUsername + "\n" +
+                "USER:" + BroadcastUsername + "\n" +
                 "RESPOND_XL5:1\n" +
                 "ECHO:" + echo + "\n");
         }

@@ -371,7 +371,7 @@ namespace XL5Dash
         }
 
 
-        public void SetDeviceReadyForCostumerShip()
+        public void SetDeviceReadyForCustomerShip()
         {
             try
             {
@@ -516,8 +516,8 @@ namespace XL5Dash
                 throw new Exception("WaitForBytes: Frame size exceeds read buffer size, " + errorMessage);
             }
 
-            var receivingTicks = mSocket.Available;
-            if (receivingTicks >= numBytes)
+            var availableBytes = mSocket.Available;
+            if (availableBytes >= numBytes)
             {
                 return;
             }
@@ -527,16 +527,16 @@ namespace XL5Dash
 
             for (; ; )
             {
-                var currReceivingTicks = mSocket.Available;
-                if (currReceivingTicks >= numBytes)
+                var currAvailableBytes = mSocket.Available;
+                if (currAvailableBytes >= numBytes)
                 {
                     break;
                 }
 
                 var now = DateTime.Now;
-                if (currReceivingTicks != receivingTicks)
+                if (currAvailableBytes != availableBytes)
                 {
-                    receivingTicks = currReceivingTicks;
+                    availableBytes = currAvailableBytes;
                     lastReceivingTime = now;
                 }
 

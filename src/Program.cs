@@ -135,7 +135,7 @@ namespace XL5Dash
                     communictor.DoFactoryReset();
                     break;
                 case "ship":
-                    communictor.SetDeviceReadyForCostumerShip();
+                    communictor.SetDeviceReadyForCustomerShip();
                     break;
                 case "reset":
                     communictor.GoNuclear();

@@ -75,7 +75,7 @@ namespace XL5Dash.Tests
             }).SerialNum);
             Assert.Equal("Manual sync done", Command(c => c.DoManualSync()).SuccessOrFailureMessage);
             Assert.Equal("Diagnostic sync done", Command(c => c.DoDiagnosticSync()).SuccessOrFailureMessage);
-            Assert.Equal("Ready for customer shipping", Command(c => c.SetDeviceReadyForCostumerShip()).SuccessOrFailureMessage);
+            Assert.Equal("Ready for customer shipping", Command(c => c.SetDeviceReadyForCustomerShip()).SuccessOrFailureMessage);
             Assert.Equal("", Command(c => c.GoNuclear()).SerialNum);
             XL5Dashboard dashboard = Command(c => c.DoFactoryReset());
             Assert.Equal("XL5-1001", dashboard.SerialNum);
